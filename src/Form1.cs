@@ -363,14 +363,14 @@ namespace Updater
 
         /// <summary>
         /// Copies everything under the staging folder except files whose full path contains
-        /// "\Updater\" (case-sensitive) or whose name ends with Update.zip or updater.zip
+        /// "\Updater\" (case-sensitive, with '/' read as '\') or whose name ends with Update.zip or updater.zip
         /// (case-insensitive, so "MyUpdate.zip" is skipped too).
         /// </summary>
         private async Task CopyNewFiles(string sourceFolder, string targetFolder, ExclusionList exclusions, CancellationToken token)
         {
             // Get all files from source (Temp folder)
             string[] allFiles = Directory.GetFiles(sourceFolder, "*", SearchOption.AllDirectories)
-                .Where(f => !f.Contains(@"\Updater\") &&  // Skip Temp/Updater folder itself
+                .Where(f => !f.Replace('/', '\\').Contains(@"\Updater\") &&  // Skip Temp/Updater folder itself
                             !f.EndsWith("Update.zip", StringComparison.OrdinalIgnoreCase) &&  // Skip update package
                             !f.EndsWith("updater.zip", StringComparison.OrdinalIgnoreCase))   // Skip updater package
                 .ToArray();
@@ -482,7 +482,8 @@ namespace Updater
         {
             if (DesignMode) return;
 
-            float currentDpi = DeviceDpi;
+            float currentDpi;
+            using (Graphics graphics = CreateGraphics()) currentDpi = graphics.DpiX;
 
             // Scales only when the DPI differs from 96. At 144 DPI the factor is 1.5, and the
             // 460-pixel progress bar becomes 690 wide.
