@@ -15,8 +15,8 @@ namespace Updater
         /// Designer coordinates assume 96 DPI; NormalizeDpi scales from this value.
         /// </summary>
         private const float DesignDpi = 96f;
-        private static Point location;
-        private static Point size;
+        private static Point? location;
+        private static Point? size;
 
         private CancellationTokenSource? cancellationTokenSource;
         private bool updateCompleted = false;
@@ -41,9 +41,13 @@ namespace Updater
             System.Windows.Forms.MessageBox.Show($"Folder: {Updater.Form1.folder}\nTimeout: {Updater.Form1.timeout}\nLocation: {Updater.Form1.location}\nSize: {Updater.Form1.size}", "Debug Info");
 
             // Values come from "--location=XxY" and "--size=WxH"; a switch that is not given
-            // leaves (0,0).
-            this.Location = location;
-            this.Size = (Size)size;
+            // leaves the designer's centred position or size in place.
+            if (location != null)
+            {
+                StartPosition = FormStartPosition.Manual;
+                this.Location = location.Value;
+            }
+            if (size != null) this.Size = (Size)size.Value;
 
             // Initialize UI
             labelStatus.Text = "Preparing update...";
@@ -160,6 +164,11 @@ namespace Updater
                 LogMessage($"ERROR: {ex.Message}");
                 LogMessage($"Stack trace: {ex.StackTrace}");
                 btnClose.Text = "Close";
+            }
+            finally
+            {
+                // A click after the update has ended, by whatever path, closes the form.
+                cancellationTokenSource = null;
             }
         }
 
@@ -563,7 +572,7 @@ namespace Updater
             }
 
             // The first click while running only requests cancellation. Once the source is
-            // cancelled, or if it was never created, a click closes the form.
+            // cancelled, or when no update is running, a click closes the form.
             if (cancellationTokenSource != null && !cancellationTokenSource.IsCancellationRequested)
             {
                 cancellationTokenSource.Cancel();

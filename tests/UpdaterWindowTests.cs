@@ -93,6 +93,32 @@ namespace Updater.Tests
             Assert.True(updater.WaitForExit(15000));
         }
 
+        [Fact]
+        public void WindowSwitchesPlaceAndSizeTheWindow()
+        {
+            Start("--location=30x40 --size=500x380");
+            string geometry = Run("xdotool", "search --sync --name \"Application Updater\" getwindowgeometry %1");
+            Assert.Contains("Position: 30,40", geometry);
+            updater!.Kill();
+            updater.WaitForExit();
+
+            Start("");
+            geometry = Run("xdotool", "search --sync --name \"Application Updater\" getwindowgeometry %1");
+            Assert.Contains("Geometry: 484x321", geometry);
+        }
+
+        [Fact]
+        public void WithoutTempTheFirstClickCloses()
+        {
+            Start("--timeout=300");
+            Thread.Sleep(2000);
+            ClickButton();
+
+            Assert.True(updater!.WaitForExit(15000));
+            Assert.True(File.Exists(Path.Combine(folder, "readme.txt")));
+            Assert.True(File.Exists(Path.Combine(folder, "Application/Resources/Localization/en-US.xml")));
+        }
+
         private void Stage(string relativePath, string content)
         {
             string path = Path.Combine(temp, relativePath);
