@@ -372,8 +372,8 @@ namespace Updater
 
         /// <summary>
         /// Copies everything under the staging folder except files whose full path contains
-        /// "\Updater\" (case-sensitive, with '/' read as '\') or whose name ends with Update.zip or updater.zip
-        /// (case-insensitive, so "MyUpdate.zip" is skipped too).
+        /// "\Updater\" (case-sensitive, with '/' read as '\') or whose name ends with Update.zip or
+        /// updater.zip (case-insensitive, so "MyUpdate.zip" is skipped too).
         /// </summary>
         private async Task CopyNewFiles(string sourceFolder, string targetFolder, ExclusionList exclusions, CancellationToken token)
         {
