@@ -168,13 +168,15 @@ namespace Updater
                 return true;
             }
 
-            // Check if folder is within an excluded folder (e.g., Temp\SubFolder when Temp is excluded)
+            // Check if folder is an excluded folder written with other slashes (e.g., "Data/Cache/"),
+            // or within one (e.g., Temp\SubFolder when Temp is excluded)
             foreach (string excludedFolder in excludedFolders)
             {
                 string normalizedExcluded = excludedFolder.Replace('/', '\\').Trim('\\');
                 // The trailing backslash keeps "Temp" from matching a sibling such as "Templates"
                 // while still matching "Temp\Sub".
-                if (normalizedPath.StartsWith(normalizedExcluded + "\\", StringComparison.OrdinalIgnoreCase))
+                if (normalizedPath.Equals(normalizedExcluded, StringComparison.OrdinalIgnoreCase) ||
+                    normalizedPath.StartsWith(normalizedExcluded + "\\", StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }

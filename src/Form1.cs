@@ -204,6 +204,7 @@ namespace Updater
                 if (exclusions.FolderContainsProtectedFiles(relativeDirPath))
                 {
                     LogMessage($"SKIP folder (contains protected files): {relativeDirPath}");
+                    continue;
                 }
 
                 // Get and delete files in this directory
@@ -371,7 +372,7 @@ namespace Updater
         }
 
         /// <summary>
-        /// Copies everything under the staging folder except files whose full path contains
+        /// Copies everything under the staging folder except files whose path below it contains
         /// "\Updater\" (case-sensitive, with '/' read as '\') or whose name ends with Update.zip or
         /// updater.zip (case-insensitive, so "MyUpdate.zip" is skipped too).
         /// </summary>
@@ -379,7 +380,7 @@ namespace Updater
         {
             // Get all files from source (Temp folder)
             string[] allFiles = Directory.GetFiles(sourceFolder, "*", SearchOption.AllDirectories)
-                .Where(f => !f.Replace('/', '\\').Contains(@"\Updater\") &&  // Skip Temp/Updater folder itself
+                .Where(f => !f.Substring(sourceFolder.Length).Replace('/', '\\').Contains(@"\Updater\") &&  // Skip Temp/Updater folder itself
                             !f.EndsWith("Update.zip", StringComparison.OrdinalIgnoreCase) &&  // Skip update package
                             !f.EndsWith("updater.zip", StringComparison.OrdinalIgnoreCase))   // Skip updater package
                 .ToArray();

@@ -6,8 +6,9 @@ namespace Updater
     /// <summary>
     /// Builds a sample tree and matching exclusion lists, but not the Temp folder the update
     /// requires. With these lists, an update keeps the root config.ini and license.txt, every *.log
-    /// and *.config file, logo.png, UserData and Updater. MyApp.exe, readme.txt and other unmatched
-    /// files are deleted unless staged again.
+    /// and *.config file, logo.png with the files beside it in Images, Resources and Application,
+    /// UserData and Updater. MyApp.exe, the root readme.txt and other unmatched files are deleted
+    /// unless staged again.
     /// </summary>
     internal class TestDataGenerator
     {
@@ -70,7 +71,8 @@ namespace Updater
             // Images folder (3 levels)
             string imagesFolder = Path.Combine(resourcesFolder, "Images");
             // Protected by the full path entry in files.txt, which also keeps Images, Resources
-            // and Application in place. banner.jpg and splash.png are deleted.
+            // and Application in place with the files directly in them, banner.jpg and splash.png
+            // among them.
             CreateFile(imagesFolder, "logo.png", "Company logo - PROTECTED");
             CreateFile(imagesFolder, "banner.jpg", "Banner image");
             CreateFile(imagesFolder, "splash.png", "Splash screen");

@@ -21,7 +21,7 @@ namespace Updater.Tests
         public void ListsProtectFilesAndFolders()
         {
             File.WriteAllText(filesTxt, "Config.INI, *.log,\r\n Application\\Resources\\Images\\logo.png, Data/keep.dat");
-            File.WriteAllText(foldersTxt, "UserData, Temp");
+            File.WriteAllText(foldersTxt, "UserData, Temp, Data/Cache/");
             var exclusions = new ExclusionList();
 
             Assert.True(exclusions.IsFileExcluded("config.ini", @"Sub\Dir\config.ini"));
@@ -35,6 +35,7 @@ namespace Updater.Tests
 
             Assert.True(exclusions.IsFolderExcluded(@"UserData\Cache\Deep"));
             Assert.True(exclusions.IsFolderExcluded("Temp/Sub"));
+            Assert.True(exclusions.IsFolderExcluded(@"Data\Cache"));
             Assert.False(exclusions.IsFolderExcluded("Templates"));
             Assert.False(exclusions.IsFolderExcluded("Application"));
 

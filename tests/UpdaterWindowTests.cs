@@ -10,12 +10,15 @@ namespace Updater.Tests
     /// </summary>
     public class UpdaterWindowTests : IDisposable
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "updater-test-" + Guid.NewGuid().ToString("N"));
+        private readonly string root = Path.Combine(Path.GetTempPath(), "updater-test-" + Guid.NewGuid().ToString("N"));
+        private readonly string folder;
         private readonly string temp;
         private Process? updater;
 
         public UpdaterWindowTests()
         {
+            // A folder named Updater above the application folder hides none of the staged files.
+            folder = Path.Combine(root, "Updater", "App");
             TestDataGenerator.GenerateTestStructure(folder);
             string updaterFolder = Path.Combine(folder, "Updater");
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Updater.exe"), Path.Combine(updaterFolder, "Updater.exe"), true);
@@ -26,7 +29,7 @@ namespace Updater.Tests
         public void Dispose()
         {
             if (updater != null && !updater.HasExited) updater.Kill();
-            Directory.Delete(folder, true);
+            Directory.Delete(root, true);
         }
 
         [Fact]
@@ -42,11 +45,12 @@ namespace Updater.Tests
             WaitUntil(() => !Directory.Exists(temp), 60);
 
             foreach (string kept in new[] { "license.txt", "Application/Core/Logging/app.log", "Application/Core/core.config",
-                "Application/Core/Services/Providers/provider.config", "Application/Resources/Images/logo.png", "UserData/profile.db", "Updater/updater.dll" })
+                "Application/Core/Services/Providers/provider.config", "Application/Resources/Images/logo.png", "UserData/profile.db", "Updater/updater.dll",
+                "Application/Resources/Images/banner.jpg", "Application/Resources/icon.png", "Application/readme.txt" })
             {
                 Assert.True(File.Exists(Path.Combine(folder, kept)), kept);
             }
-            foreach (string gone in new[] { "readme.txt", "Application/Resources/Images/banner.jpg", "Application/Resources/Images/splash.png" })
+            foreach (string gone in new[] { "readme.txt", "Application/Core/engine.dll" })
             {
                 Assert.False(File.Exists(Path.Combine(folder, gone)), gone);
             }
@@ -139,7 +143,7 @@ namespace Updater.Tests
 
         private void ClickButton()
         {
-            Run("xdotool", "search --sync --name \"Application Updater\" mousemove --window %1 434 296 click 1");
+            Run("xdotool", "search --sync --onlyvisible --name \"Application Updater\" mousemove --window %1 434 296 click 1");
         }
 
         private static string Run(string program, string arguments)
