@@ -112,8 +112,9 @@ namespace Updater
                     string trimmedEntry = entry.Trim();
                     if (string.IsNullOrEmpty(trimmedEntry)) continue;
 
-                    // Add folder to excluded list
-                    excludedFolders.Add(trimmedEntry);
+                    // Add folder to excluded list, normalized as IsFolderExcluded normalizes the
+                    // folder it checks, so "Data/Cache/" matches Data\Cache exactly
+                    excludedFolders.Add(trimmedEntry.Replace('/', '\\').Trim('\\'));
                 }
             }
             else
@@ -168,15 +169,13 @@ namespace Updater
                 return true;
             }
 
-            // Check if folder is an excluded folder written with other slashes (e.g., "Data/Cache/"),
-            // or within one (e.g., Temp\SubFolder when Temp is excluded)
+            // Check if folder is within an excluded folder (e.g., Temp\SubFolder when Temp is excluded)
             foreach (string excludedFolder in excludedFolders)
             {
                 string normalizedExcluded = excludedFolder.Replace('/', '\\').Trim('\\');
                 // The trailing backslash keeps "Temp" from matching a sibling such as "Templates"
                 // while still matching "Temp\Sub".
-                if (normalizedPath.Equals(normalizedExcluded, StringComparison.OrdinalIgnoreCase) ||
-                    normalizedPath.StartsWith(normalizedExcluded + "\\", StringComparison.OrdinalIgnoreCase))
+                if (normalizedPath.StartsWith(normalizedExcluded + "\\", StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
