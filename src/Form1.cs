@@ -31,14 +31,14 @@ namespace Updater
 
             // Load handlers run in subscription order, so the form is scaled before Form1_Load
             // starts the update.
-            Load += new EventHandler(NormalizeDpi);
+            Load += NormalizeDpi;
 
-            Load += new EventHandler(Form1_Load);
+            Load += Form1_Load;
             Font = new Font("Segoe UI", 9);
 
             GetCommandlineArguments();
 
-            System.Windows.Forms.MessageBox.Show($"Folder: {Updater.Form1.folder}\nTimeout: {Updater.Form1.timeout}\nLocation: {Updater.Form1.location}\nSize: {Updater.Form1.size}", "Debug Info");
+            MessageBox.Show($"Folder: {folder}\nTimeout: {timeout}\nLocation: {location}\nSize: {size}", "Debug Info");
 
             // Values come from "--location=XxY" and "--size=WxH"; a switch that is not given
             // leaves the designer's centred position or size in place.
@@ -497,9 +497,9 @@ namespace Updater
 
             // Scales only when the DPI differs from 96. At 144 DPI the factor is 1.5, and the
             // 460-pixel progress bar becomes 690 wide.
-            if (Math.Abs(currentDpi - Form1.DesignDpi) > 0.1f)
+            if (Math.Abs(currentDpi - DesignDpi) > 0.1f)
             {
-                float scaleFactor = currentDpi / Form1.DesignDpi;
+                float scaleFactor = currentDpi / DesignDpi;
                 Scale(new SizeF(scaleFactor, scaleFactor));
             }
         }
@@ -551,7 +551,7 @@ namespace Updater
                 // Launch the application
                 try
                 {
-                    string appPath = Path.Combine(folder!, appExecutableName);
+                    string appPath = Path.Combine(folder, appExecutableName);
 
                     if (File.Exists(appPath))
                     {
