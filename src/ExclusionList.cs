@@ -112,8 +112,8 @@ namespace Updater
                     string trimmedEntry = entry.Trim();
                     if (string.IsNullOrEmpty(trimmedEntry)) continue;
 
-                    // Add folder to excluded list, normalized as IsFolderExcluded normalizes the
-                    // folder it checks, so "Data/Cache/" matches Data\Cache exactly
+                    // Add folder to excluded list, normalized here once as IsFolderExcluded
+                    // normalizes the folder it checks, so "Data/Cache/" matches Data\Cache
                     excludedFolders.Add(trimmedEntry.Replace('/', '\\').Trim('\\'));
                 }
             }
@@ -172,10 +172,9 @@ namespace Updater
             // Check if folder is within an excluded folder (e.g., Temp\SubFolder when Temp is excluded)
             foreach (string excludedFolder in excludedFolders)
             {
-                string normalizedExcluded = excludedFolder.Replace('/', '\\').Trim('\\');
                 // The trailing backslash keeps "Temp" from matching a sibling such as "Templates"
                 // while still matching "Temp\Sub".
-                if (normalizedPath.StartsWith(normalizedExcluded + "\\", StringComparison.OrdinalIgnoreCase))
+                if (normalizedPath.StartsWith(excludedFolder + "\\", StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
