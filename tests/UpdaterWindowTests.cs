@@ -101,13 +101,13 @@ namespace Updater.Tests
         public void WindowSwitchesPlaceAndSizeTheWindow()
         {
             Start("--location=30x40 --size=500x380");
-            string geometry = Run("xdotool", "search --sync --name \"Application Updater\" getwindowgeometry %1");
+            string geometry = Run("xdotool", "search --sync --onlyvisible --name \"Application Updater\" getwindowgeometry %1");
             Assert.Contains("Position: 30,40", geometry);
             updater!.Kill();
             updater.WaitForExit();
 
             Start("");
-            geometry = Run("xdotool", "search --sync --name \"Application Updater\" getwindowgeometry %1");
+            geometry = Run("xdotool", "search --sync --onlyvisible --name \"Application Updater\" getwindowgeometry %1");
             Assert.Contains("Geometry: 484x321", geometry);
         }
 
